@@ -688,7 +688,11 @@ namespace StorePlugin
 					string path = Path.Combine(pluginsDir, file);
 					string destPath = Path.Combine(disabledDir, file);
 					if (File.Exists(path))
+					{
+						// Files extracted from a zip may lie in subfolders that the other folder lacks.
+						Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
 						File.Move(path, destPath, true);
+					}
 				}
 			}
 			else
@@ -701,7 +705,11 @@ namespace StorePlugin
 					string path = Path.Combine(disabledDir, file);
 					string destPath = Path.Combine(pluginsDir, file);
 					if (File.Exists(path))
+					{
+						// Files extracted from a zip may lie in subfolders that the other folder lacks.
+						Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
 						File.Move(path, destPath, true);
+					}
 				}
 			}
 

@@ -11,8 +11,8 @@ public class SpigetStoreTests(StandIns fx)
 	public async Task GameInstanceStartsTheFiveStoresAndRegistersTheRepository()
 	{
 		var host = await fx.StartAsync();
-		Assert.Equal(["SpigetStore", "ModrinthStore", "PaperHangarStore", "CurseForgeStore", "SteamWorkshopStore"],
-			host.Web.GetAvailableStores().Select(s => s.Id).Order().ToArray().Length == 5 ? host.Web.GetAvailableStores().Select(s => s.Id).ToArray() : []);
+		Assert.Equal(["CurseForgeStore", "ModrinthStore", "PaperHangarStore", "SpigetStore", "SteamWorkshopStore"],
+			host.Web.GetAvailableStores().Select(s => s.Id).Order());
 		Assert.Same(host.Plugin, host.Features.Features[typeof(IStoreRepository)]);
 	}
 
@@ -24,18 +24,42 @@ public class SpigetStoreTests(StandIns fx)
 		Assert.Equal(["__POPULAR__", "__INSTALLED__", "10", "12"], categories.Select(c => c.Id));
 		Assert.Equal(["trophy", "hard_drive_2", "chat", "construction"], categories.Select(c => c.IconName));
 
-		var page = await host.Web.GetStoreEntriesForCategory(Store, "10", pageSize: 1);
-		Assert.Equal(2, page.TotalCount);
-		Assert.Equal("ChatColors", Assert.Single(page.Records).Name);
+		var page = await host.Web.GetStoreEntriesForCategory(Store, "10", page: 1, pageSize: 1);
+		Assert.Equal((2L, 1), (page.TotalCount, page.Page));
+		Assert.Equal("ChatBundle", Assert.Single(page.Records).Name);
 		var popular = await host.Web.GetStoreEntriesForCategory(Store, "__POPULAR__");
 		Assert.Equal(["WorldPack", "ChatColors", "ChatBundle"], popular.Records.Select(e => e.Name));
 
-		Assert.Equal(["ChatColors", "ChatBundle"], (await host.Web.SearchStore(Store, "chat")).Records.Select(e => e.Name));
+		Assert.Equal(["ChatColors", "ChatBundle"], (await host.Web.SearchStore(Store, "CHAT")).Records.Select(e => e.Name));
 		Assert.Equal(0, (await host.Web.SearchStore(Store, " ")).TotalCount);
 
 		var entry = await host.Web.GetStoreEntry(Store, "1001");
-		Assert.Equal(("2.1.0", "71", 12800L, false), (entry.Version, entry.AuthorId, entry.SizeBytes, entry.IsInstalled));
+		Assert.Equal(("ChatColors", "2.1.0", "71", 12800L, false), (entry.Name, entry.Version, entry.AuthorId, entry.SizeBytes, entry.IsInstalled));
 		Assert.Null(await host.Web.GetStoreEntry(Store, "999"));
 		Assert.Equal("No such entry with id 999", (await host.Web.InstallStoreEntry(Store, "999")).Reason);
+	}
+
+	[Fact]
+	public async Task InstallsDisablesAndUninstallsKeepingSharedFiles()
+	{
+		var host = await fx.StartAsync();
+		foreach (var id in new[] { "1001", "1002", "1003" })
+			Assert.Equal(TaskState.Completed, (await host.Ended(host.Web.InstallStoreEntry(Store, id))).State);
+		Assert.True(host.Has("plugins", "ChatColors.1001.jar") && host.Has("plugins", "ChatBundle.jar") && host.Has("plugins", "lib", "SharedLib.jar"));
+		var installed = (await host.Web.GetStoreEntriesForCategory(Store, "__INSTALLED__")).Records.ToList();
+		Assert.Equal(["ChatBundle", "ChatColors", "WorldPack"], installed.Select(e => e.Name));
+		Assert.All(installed, e => Assert.Equal(e.Version, e.InstalledVersion));
+
+		await host.Web.SetStoreEntryDisabled(Store, "1002", true);
+		Assert.True(host.Has("plugins.disabled", "ChatBundle.jar") && host.Has("plugins.disabled", "lib", "SharedLib.jar"));
+		Assert.False(host.Has("plugins", "ChatBundle.jar"));
+		Assert.True((await host.Web.GetStoreEntry(Store, "1002")).Disabled);
+		await host.Web.SetStoreEntryDisabled(Store, "1002", false);
+		Assert.True(host.Has("plugins", "ChatBundle.jar") && host.Has("plugins", "lib", "SharedLib.jar"));
+
+		Assert.True((await host.Web.UninstallStoreEntry(Store, "1002")).Status);
+		Assert.False(host.Has("plugins", "ChatBundle.jar"));
+		Assert.True(host.Has("plugins", "lib", "SharedLib.jar"));
+		Assert.False((await host.Web.GetStoreEntry(Store, "1002")).IsInstalled);
 	}
 }
