@@ -1,0 +1,90 @@
+using ModuleShared;
+
+namespace StorePlugin.Tests;
+
+[Collection("stand-ins")]
+public class WebMethodsTests(StandIns fx)
+{
+	[Fact]
+	public async Task FilterSelectionsAreSavedAsCopiesReportedAndHandedToTheStore()
+	{
+		var host = await fx.StartAsync();
+		await host.Plugin.RegisterStore(typeof(RecordingStore));
+		var settings = (Settings)host.Plugin.SettingStores.Single();
+		object? changed = null;
+		settings.SettingModified += (_, e) => changed = e.Setting.Compile()();
+
+		var filters = new Dictionary<string, string> { ["GameVersion"] = "1.20" };
+		host.Web.SetStoreFilterSelections("RecordingStore", filters);
+		filters["GameVersion"] = "1.8";
+		host.Web.GetStoreFilterSelections("RecordingStore")["ServerType"] = "paper";
+		Assert.Same(settings.Stores, changed);
+		Assert.Equal(["GameVersion=1.20"], await host.Web.GetStoreFilterValues("RecordingStore", "GameVersion"));
+
+		host.Web.SetStoreFilterSelections("RecordingStore", null);
+		Assert.Empty(host.Web.GetStoreFilterSelections("RecordingStore"));
+	}
+
+	[Fact]
+	public async Task AutoUpdateDisabledAndClearStoreDataActOnInstalledEntries()
+	{
+		var host = await fx.StartAsync();
+		await host.Ended(host.Web.InstallStoreEntry("SpigetStore", "1001"));
+		await host.Web.SetStoreEntryAutoUpdate("SpigetStore", "1001", true);
+		Assert.True((await host.Web.GetStoreEntry("SpigetStore", "1001")).AutoUpdate);
+
+		await host.Web.SetStoreEntryAutoUpdate("SpigetStore", "1003", true);
+		await host.Web.SetStoreEntryDisabled("SpigetStore", "1003", true);
+		var other = await host.Web.GetStoreEntry("SpigetStore", "1003");
+		Assert.False(other.IsInstalled || other.AutoUpdate || other.Disabled);
+
+		Assert.True(host.Web.ClearStoreData("SpigetStore").Status);
+		Assert.False((await host.Web.GetStoreEntry("SpigetStore", "1001")).IsInstalled);
+		Assert.Empty((await host.Web.GetStoreEntriesForCategory("SpigetStore", "__INSTALLED__")).Records);
+	}
+
+	[Fact]
+	public async Task RepositoryRegistersStoresAndRefusesIndirectSubclasses()
+	{
+		var host = await fx.StartAsync(controller: true);
+		host.Plugin.RegisterStore(new RecordingStore(new CompositeServerStatus(host.Dir), host.Tasks, new InMemoryDataStore()));
+		await host.Plugin.RegisterStore(typeof(RecordingStore));
+		var added = host.Plugin.GetStores().OfType<RecordingStore>().ToList();
+		Assert.Equal(2, added.Count);
+		Assert.Equal([false, true], added.Select(s => s.Initialised).Order());
+		Assert.Equal(2, host.Web.GetAvailableStores().Count(s => s.Name == "Recording"));
+
+		await Assert.ThrowsAsync<ArgumentException>(() => host.Plugin.RegisterStore(typeof(DerivedStore)));
+		Assert.Throws<KeyNotFoundException>(() => host.Web.GetStoreFilterKeys("NoSuchStore"));
+	}
+
+	/// <summary>A store of another plug-in: it records its start and answers filter values with the selections it is handed.</summary>
+	internal class RecordingStore(IApplicationWrapper app, IRunningTasksManager tasks, IDataStoreProvider datastore) : StoreBase(app, tasks, datastore)
+	{
+		public bool Initialised;
+		public override Task InitAsync() => Task.FromResult(Initialised = true);
+		public override Task<IEnumerable<string>> GetAvailableFilterValues(string filterKey, Dictionary<string, string> currentFilters)
+			=> Task.FromResult(currentFilters.Select(f => f.Key + "=" + f.Value));
+
+		public override string Name => "Recording";
+		public override string Description => "";
+		public override string LogoUrl => "";
+		public override string BrandColor1 => "";
+		public override string BrandColor2 => "";
+		public override string BrandColor3 => "";
+		public override bool Unavailable => false;
+		public override bool CanInstall => false;
+		public override bool CanUninstall => false;
+		public override bool CanUpdate => false;
+		public override bool CanEnableDisable => false;
+		public override Task<IEnumerable<IStoreCategory>> GetCategories(IStoreEntryType t, int p = 0, int s = 50, CancellationToken c = default) => throw new NotSupportedException();
+		public override Task<PagedRecords<IStoreEntry>> GetEntriesForCategory(IStoreEntryType t, string id, string type = "", int p = 0, int s = 50, CancellationToken c = default) => throw new NotSupportedException();
+		public override Task<IStoreEntry> GetEntry(string id, CancellationToken c = default) => throw new NotSupportedException();
+		public override Task<RunningTask> InstallEntry(string id, CancellationToken c = default) => throw new NotSupportedException();
+		public override Task SetEntryDisabled(string id, bool disabled, CancellationToken c = default) => throw new NotSupportedException();
+		public override Task<ActionResult> DeleteEntry(string id, CancellationToken c = default) => throw new NotSupportedException();
+		public override Task<PagedRecords<IStoreEntry>> Search(IStoreEntryType t, string term, int p = 0, int s = 50, CancellationToken c = default) => throw new NotSupportedException();
+	}
+
+	internal class DerivedStore(IApplicationWrapper app, IRunningTasksManager tasks, IDataStoreProvider datastore) : RecordingStore(app, tasks, datastore);
+}
