@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using ModuleShared;
 
 namespace StorePlugin.Tests;
@@ -41,6 +42,29 @@ public class WebMethodsTests(StandIns fx)
 		Assert.True(host.Web.ClearStoreData("SpigetStore").Status);
 		Assert.False((await host.Web.GetStoreEntry("SpigetStore", "1001")).IsInstalled);
 		Assert.Empty((await host.Web.GetStoreEntriesForCategory("SpigetStore", "__INSTALLED__")).Records);
+	}
+
+	[Fact]
+	public async Task UpdatesInstallNewerVersionsInEveryStore()
+	{
+		var host = await fx.StartAsync();
+		await host.Ended(host.Web.InstallStoreEntry("PaperHangarStore", "ChatFlow"));
+		await host.Ended(host.Web.InstallStoreEntry("SteamWorkshopStore", "4002"));
+		Assert.Equal("No updates available.", (await host.Ended(host.Web.UpdateStoreEntries("PaperHangarStore"))).Message);
+
+		using var hangar = fx.Edit(c => c["hangar"]!["versions"]!["ChatFlow"]!.AsArray().Insert(0, JsonNode.Parse(
+			"""{ "name": "2.1", "downloads": { "PAPER": { "fileInfo": { "name": "ChatFlow-2.1.jar", "sizeBytes": 1 } } } }""")));
+		await host.Ended(host.Web.UpdateStoreEntries("PaperHangarStore"));
+		Assert.True(host.Has("plugins", "ChatFlow-2.1.jar") && !host.Has("plugins", "ChatFlow-2.0.jar"));
+
+		using var both = fx.Edit(c =>
+		{
+			c["hangar"]!["versions"]!["ChatFlow"]![0]!["name"] = "2.2";
+			c["steam"]!["items"]![1]!["time_updated"] = 1720000000;
+		});
+		await host.Ended(host.Plugin.InstallAllUpdates());
+		Assert.Equal("2.2", (await host.Web.GetStoreEntry("PaperHangarStore", "ChatFlow")).InstalledVersion);
+		Assert.Equal("1720000000", (await host.Web.GetStoreEntry("SteamWorkshopStore", "4002")).InstalledVersion);
 	}
 
 	[Fact]
