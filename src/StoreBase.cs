@@ -307,6 +307,10 @@ namespace StorePlugin
 			IStoreEntry entry = await GetEntry(id, cancellationToken);
 			if (entry == null) return RunningTask.FailureReason($"No such entry with id {id}");
 
+			// The filters the entry was installed with are read before its record is deleted, so
+			// the update installs the same variant that the update check looked up.
+			var filters = FindInstalledItem(id)?.Filters;
+
 			// uninstall first...
 			var uninstalled = await DeleteEntry(id, cancellationToken);
 			if (uninstalled.Status == false)
@@ -314,7 +318,7 @@ namespace StorePlugin
 
 			AfterInstallEntry?.Invoke(this, new EventArgs<IStoreEntry>(entry));
 
-			return await InstallEntry(id, cancellationToken);
+			return await InstallEntryWithFilters(id, filters, cancellationToken);
 		}
 
 

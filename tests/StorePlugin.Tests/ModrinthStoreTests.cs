@@ -49,7 +49,7 @@ public class ModrinthStoreTests(StandIns fx)
 		var installed = (await host.Web.GetStoreEntriesForCategory(Store, "__INSTALLED__")).Records.Single();
 		Assert.Equal(("1.1", false), (installed.Version, installed.UpdateAvailable));
 
-		using var _ = fx.Edit(c => c["modrinth"]!["projects"]![0]!["versions"]!.AsArray().Insert(0, JsonNode.Parse("""
+		using var _ = fx.Edit(c => c["modrinth"]!["projects"]![0]!["versions"]!.AsArray().Insert(1, JsonNode.Parse("""
 			{ "id": "c13", "version_number": "1.3", "loaders": ["paper"], "game_versions": ["1.20.6"], "files": [{ "filename": "Coins-1.3.jar", "primary": true, "size": 1300 }] }
 			""")));
 		installed = (await host.Web.GetStoreEntriesForCategory(Store, "__INSTALLED__")).Records.Single();
@@ -57,5 +57,6 @@ public class ModrinthStoreTests(StandIns fx)
 		Assert.Equal(TaskState.Completed, (await host.Ended(host.Web.UpdateStoreEntry(Store, "Mr1"))).State);
 		Assert.True(host.Has("plugins", "Coins-1.3.jar"));
 		Assert.False(host.Has("plugins", "Coins-1.1.jar"));
+		Assert.Equal(PaperOn1206, host.Plugin.GetStores().Single(s => s.Id == Store).FindInstalledItem("Mr1").Filters);
 	}
 }
