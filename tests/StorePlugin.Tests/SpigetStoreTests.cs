@@ -35,6 +35,8 @@ public class SpigetStoreTests(StandIns fx)
 
 		var entry = await host.Web.GetStoreEntry(Store, "1001");
 		Assert.Equal(("ChatColors", "2.1.0", "71", 12800L, false), (entry.Name, entry.Version, entry.AuthorId, entry.SizeBytes, entry.IsInstalled));
+		using (fx.Edit(c => c["spiget"]!["resources"]![0]!["version"]!["uuid"] = "2.2.0"))
+			Assert.Equal("2.1.0", (await host.Web.GetStoreEntry(Store, "1001")).Version); // reused for 15 minutes
 		Assert.Null(await host.Web.GetStoreEntry(Store, "999"));
 		Assert.Equal("No such entry with id 999", (await host.Web.InstallStoreEntry(Store, "999")).Reason);
 	}
