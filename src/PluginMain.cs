@@ -116,9 +116,7 @@ namespace StorePlugin
 
 		public void RegisterStore(StoreBase store)
 		{
-			// Keyed by Name here but by type name in InstantiateStore, so the two registration
-			// paths can use different keys for the same store.
-			stores.Add(store.Name, store);
+			stores.Add(store.Id, store);
 		}
 
 		public async Task RegisterStore(Type storeType)

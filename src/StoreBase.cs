@@ -262,7 +262,7 @@ namespace StorePlugin
 
 					// GetFullPath resolves ".." segments, so the StartsWith check below sees the
 					// real target.
-					string fullPath = Path.GetFullPath(Path.Combine(App.BaseDirectory, normalized));
+					string fullPath = Path.GetFullPath(Path.Combine(App.BaseDirectory, item.Disabled ? GetEffectiveDisabledPluginsDir(DefaultDir) : GetEffectivePluginsDir(DefaultDir), normalized));
 
 					// Paths that resolve outside the base directory are skipped, never deleted.
 					if (!fullPath.StartsWith(basePath, comparison))
@@ -454,6 +454,9 @@ namespace StorePlugin
 		protected const string InstalledMetaCategory = "__INSTALLED__";
 
 		protected IStoreConfigProvider? StoreConfig => App as IStoreConfigProvider;
+
+		/// <summary>The store's default folder, against which ClearStoreData resolves recorded files.</summary>
+		protected virtual string DefaultDir => "";
 
 		protected string GetEffectivePluginsDir(string defaultDir)
 		{

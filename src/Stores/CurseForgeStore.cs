@@ -47,6 +47,7 @@ internal class CurseForgeStore : StoreBase
 {
 	public static readonly string ServerBaseURI = Environment.GetEnvironmentVariable("CURSEFORGE_API_URL") ?? "https://api.curseforge.com/v1/";
 	private const string ModsDir = "mods";
+	protected override string DefaultDir => ModsDir;
 
 	public CurseForgeStore(IApplicationWrapper app, IRunningTasksManager tasks, IDataStoreProvider datastore)
 		: base(app, tasks, datastore) { }

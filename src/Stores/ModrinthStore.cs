@@ -8,6 +8,7 @@ namespace StorePlugin.Stores
 	{
 		public static readonly string ServerBaseURI = Environment.GetEnvironmentVariable("MODRINTH_API_URL") ?? "https://api.modrinth.com/v2/";
 		private const string PluginsDir = "plugins";
+		protected override string DefaultDir => PluginsDir;
 		private const string GameVersionKey = "GameVersion";
 		private const string ServerTypeKey = "ServerType";
 

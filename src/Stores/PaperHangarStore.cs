@@ -7,6 +7,7 @@ namespace StorePlugin.Stores
 	{
 		public static readonly string ServerBaseURI = Environment.GetEnvironmentVariable("HANGAR_API_URL") ?? "https://hangar.papermc.io/api/v1/";
 		private const string PluginsDir = "plugins";
+		protected override string DefaultDir => PluginsDir;
 
 		/// <summary>The API has no call listing Hangar's fixed categories.</summary>
 		private static readonly (string Id, string Name)[] HangarCategories =

@@ -16,6 +16,7 @@ namespace StorePlugin.Stores
 		public static readonly string ServerBaseURI = Environment.GetEnvironmentVariable("SPIGET_API_URL") ?? "https://api.spiget.org/v2/";
 		public static readonly string ResourceBaseURI = "https://spigotmc.org/";
 		private const string PluginsDir = "plugins";
+		protected override string DefaultDir => PluginsDir;
 
 		private readonly InMemoryCache<string, SpigetEntry> EntryCache = new(TimeSpan.FromMinutes(15));
 
@@ -78,10 +79,8 @@ namespace StorePlugin.Stores
 
 		public override async Task<PagedRecords<IStoreEntry>> GetEntriesForCategory(IStoreEntryType entryType, string categoryId, string categoryType = "", int page = 0, int pageSize = 50, CancellationToken cancellationToken = default)
 		{
-			// Installed plugins come from local records, so the page argument is not forwarded and
-			// the first page is always returned.
 			if (categoryId == InstalledMetaCategory)
-				return await GetInstalledEntries(0, pageSize, cancellationToken);
+				return await GetInstalledEntries(page, pageSize, cancellationToken);
 
 			// The popular view sorts all resources by downloads in descending order via the "-"
 			// prefix.

@@ -7,6 +7,7 @@ namespace StorePlugin.Stores
 	{
 		public static readonly string ServerBaseURI = Environment.GetEnvironmentVariable("STEAM_API_URL") ?? "https://api.steampowered.com/";
 		private const string WorkshopDir = "workshop";
+		protected override string DefaultDir => WorkshopDir;
 
 		public SteamWorkshopStore(IApplicationWrapper app, IRunningTasksManager tasks, IDataStoreProvider datastore)
 			: base(app, tasks, datastore) { }

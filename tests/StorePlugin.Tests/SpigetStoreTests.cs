@@ -51,6 +51,7 @@ public class SpigetStoreTests(StandIns fx)
 		var installed = (await host.Web.GetStoreEntriesForCategory(Store, "__INSTALLED__")).Records.ToList();
 		Assert.Equal(["ChatBundle", "ChatColors", "WorldPack"], installed.Select(e => e.Name));
 		Assert.All(installed, e => Assert.Equal(e.Version, e.InstalledVersion));
+		Assert.Equal("WorldPack", Assert.Single((await host.Web.GetStoreEntriesForCategory(Store, "__INSTALLED__", page: 1, pageSize: 2)).Records).Name);
 
 		await host.Web.SetStoreEntryDisabled(Store, "1002", true);
 		Assert.True(host.Has("plugins.disabled", "ChatBundle.jar") && host.Has("plugins.disabled", "lib", "SharedLib.jar"));

@@ -11,6 +11,7 @@ public class WebMethodsTests(StandIns fx)
 	{
 		var host = await fx.StartAsync();
 		await host.Plugin.RegisterStore(typeof(RecordingStore));
+		Assert.True(host.Plugin.GetStores().OfType<RecordingStore>().Single().Initialised);
 		var settings = (Settings)host.Plugin.SettingStores.Single();
 		object? changed = null;
 		settings.SettingModified += (_, e) => changed = e.Setting.Compile()();
@@ -31,6 +32,8 @@ public class WebMethodsTests(StandIns fx)
 	{
 		var host = await fx.StartAsync();
 		await host.Ended(host.Web.InstallStoreEntry("SpigetStore", "1001"));
+		await host.Ended(host.Web.InstallStoreEntry("SpigetStore", "1002"));
+		await host.Web.SetStoreEntryDisabled("SpigetStore", "1002", true);
 		await host.Web.SetStoreEntryAutoUpdate("SpigetStore", "1001", true);
 		Assert.True((await host.Web.GetStoreEntry("SpigetStore", "1001")).AutoUpdate);
 
@@ -40,6 +43,7 @@ public class WebMethodsTests(StandIns fx)
 		Assert.False(other.IsInstalled || other.AutoUpdate || other.Disabled);
 
 		Assert.True(host.Web.ClearStoreData("SpigetStore").Status);
+		Assert.False(host.Has("plugins", "ChatColors.1001.jar") || host.Has("plugins.disabled", "ChatBundle.jar"));
 		Assert.False((await host.Web.GetStoreEntry("SpigetStore", "1001")).IsInstalled);
 		Assert.Empty((await host.Web.GetStoreEntriesForCategory("SpigetStore", "__INSTALLED__")).Records);
 	}
@@ -71,12 +75,11 @@ public class WebMethodsTests(StandIns fx)
 	public async Task RepositoryRegistersStoresAndRefusesIndirectSubclasses()
 	{
 		var host = await fx.StartAsync(controller: true);
-		host.Plugin.RegisterStore(new RecordingStore(new CompositeServerStatus(host.Dir), host.Tasks, new InMemoryDataStore()));
-		await host.Plugin.RegisterStore(typeof(RecordingStore));
-		var added = host.Plugin.GetStores().OfType<RecordingStore>().ToList();
-		Assert.Equal(2, added.Count);
-		Assert.Equal([false, true], added.Select(s => s.Initialised).Order());
-		Assert.Equal(2, host.Web.GetAvailableStores().Count(s => s.Name == "Recording"));
+		var store = new RecordingStore(new CompositeServerStatus(host.Dir), host.Tasks, new InMemoryDataStore());
+		host.Plugin.RegisterStore(store);
+		Assert.False(Assert.Single(host.Plugin.GetStores().OfType<RecordingStore>()).Initialised);
+		Assert.Equal("RecordingStore", Assert.Single(host.Web.GetAvailableStores(), s => s.Name == "Recording").Id);
+		Assert.Empty(host.Web.GetStoreFilterKeys("RecordingStore"));
 
 		await Assert.ThrowsAsync<ArgumentException>(() => host.Plugin.RegisterStore(typeof(DerivedStore)));
 		Assert.Throws<KeyNotFoundException>(() => host.Web.GetStoreFilterKeys("NoSuchStore"));
