@@ -85,10 +85,9 @@ namespace StorePlugin.Stores
 				return PagedRecords<IStoreEntry>.Empty;
 
 			List<ModrinthEntry> entries = result["hits"].Select(h => new ModrinthEntry(h)).ToList();
-			// A hit's latest_version may be for another loader or game version, so with a
-			// selection each entry looks up the newest version that matches it.
-			if (gameVersion != null || serverType != null)
-				await Task.WhenAll(entries.Select(e => SetNewestVersion(e, filters)));
+			// A hit's latest_version is a game version, so each entry looks up its newest version
+			// that matches the selection, if any.
+			await Task.WhenAll(entries.Select(e => SetNewestVersion(e, filters)));
 			entries.ForEach(PopulateInstallInfo);
 
 			return new PagedRecords<IStoreEntry>((long)result["total_hits"], page, pageSize, entries);
@@ -175,8 +174,8 @@ namespace StorePlugin.Stores
 		public string? Slug => (string)p["slug"];
 		public string Name => (string)p["title"];
 		public string? Description => (string)p["description"];
-		/// <summary>A search hit's latest version until a version lookup replaces it.</summary>
-		public string? Version { get; set; } = (string)p["latest_version"];
+		/// <summary>Set by a version lookup.</summary>
+		public string? Version { get; set; }
 		public string AuthorName => (string)p["author"] ?? "";
 		public string AuthorId => "";
 		public string[]? Tags => null;

@@ -70,10 +70,10 @@ namespace StoreApis
 			_ => [p[facet[0]]?.ToString() ?? ""]
 		}).Contains(facet[1]);
 
-		/// <summary>A project as search lists it: the id named project_id, and its newest version's number.</summary>
+		/// <summary>A project as search lists it: the id named project_id.</summary>
 		private static JsonObject Hit(JsonObject p)
 		{
-			var hit = new JsonObject { ["project_id"] = p["id"]!.ToString(), ["latest_version"] = p["versions"]![0]!["version_number"]!.ToString() };
+			var hit = new JsonObject { ["project_id"] = p["id"]!.ToString() };
 			foreach (string key in new[] { "slug", "title", "description", "author", "categories", "downloads", "icon_url" })
 				hit[key] = p[key]?.DeepClone();
 			return hit;
