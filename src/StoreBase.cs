@@ -262,7 +262,7 @@ namespace StorePlugin
 
 					// GetFullPath resolves ".." segments, so the StartsWith check below sees the
 					// real target.
-					string fullPath = Path.GetFullPath(Path.Combine(App.BaseDirectory, item.Disabled ? GetEffectiveDisabledPluginsDir(DefaultDir) : GetEffectivePluginsDir(DefaultDir), normalized));
+					string fullPath = Path.GetFullPath(Path.Combine(App.BaseDirectory, item.Disabled ? GetEffectiveDisabledPluginsDir() : GetEffectivePluginsDir(), normalized));
 
 					// Paths that resolve outside the base directory are skipped, never deleted.
 					if (!fullPath.StartsWith(basePath, comparison))
@@ -455,28 +455,28 @@ namespace StorePlugin
 
 		protected IStoreConfigProvider? StoreConfig => App as IStoreConfigProvider;
 
-		/// <summary>The store's default folder, against which ClearStoreData resolves recorded files.</summary>
+		/// <summary>The store's default folder, where its entries are installed unless the application names another.</summary>
 		protected virtual string DefaultDir => "";
 
-		protected string GetEffectivePluginsDir(string defaultDir)
+		protected string GetEffectivePluginsDir()
 		{
 			// An empty or whitespace configured location falls back to the store's default folder
 			// (such as "plugins") under the application base directory.
 			if (string.IsNullOrWhiteSpace(StoreConfig?.GetStoreDownloadLocation(Id)))
-				return defaultDir;
+				return DefaultDir;
 			return StoreConfig.GetStoreDownloadLocation(Id)!;
 		}
 
-		protected string GetEffectiveDisabledPluginsDir(string defaultDir)
+		protected string GetEffectiveDisabledPluginsDir()
 		{
 			if (string.IsNullOrWhiteSpace(StoreConfig?.GetStoreDownloadLocation(Id)))
-				return defaultDir + ".disabled";
+				return DefaultDir + ".disabled";
 			// The disabled folder is always derived from the active one, so the pair stays side by
 			// side, e.g. "mods" and "mods.disabled".
 			return StoreConfig.GetStoreDownloadLocation(Id)! + ".disabled";
 		}
 
-		protected Task<ActionResult> DeleteInstalledEntry(string id, string defaultDir)
+		protected Task<ActionResult> DeleteInstalledEntry(string id)
 		{
 			InstalledItem? item = FindInstalledItem(id);
 			if (item == null)
@@ -504,7 +504,7 @@ namespace StorePlugin
 				// The base folder follows the item's Disabled flag, because SetEntryDisabled moves
 				// every recorded file between the plugins folder and its ".disabled" twin;
 				// deleting from the wrong one would leave the files behind.
-				string basePath = Path.GetFullPath(Path.Combine(App.BaseDirectory, item.Disabled ? GetEffectiveDisabledPluginsDir(defaultDir) : GetEffectivePluginsDir(defaultDir)));
+				string basePath = Path.GetFullPath(Path.Combine(App.BaseDirectory, item.Disabled ? GetEffectiveDisabledPluginsDir() : GetEffectivePluginsDir()));
 				string filePath = Path.GetFullPath(Path.Combine(basePath, relativeFile));
 
 				// Recorded names come from the datastore and from zip entries, so a name with ".."
@@ -572,7 +572,7 @@ namespace StorePlugin
 		/// Downloads the entry's file and installs it into the store's folder: a .jar is moved in, a
 		/// .zip extracted; then the install is recorded with the filters it was made with.
 		/// </summary>
-		protected async Task<ActionResult> InstallDownloadedEntry(IStoreEntry entry, string fname, string ext, string defaultDir, RunningTask? task, Dictionary<string, string>? filters = null)
+		protected async Task<ActionResult> InstallDownloadedEntry(IStoreEntry entry, string fname, string ext, RunningTask? task, Dictionary<string, string>? filters = null)
 		{
 			if (string.IsNullOrWhiteSpace(entry.DownloadUrl))
 				return ActionResult.FailureReason($"No download URL for entry {entry.Name}");
@@ -594,7 +594,7 @@ namespace StorePlugin
 
 			if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
 			{
-				string pluginsPath = Path.Combine(App.BaseDirectory, GetEffectivePluginsDir(defaultDir));
+				string pluginsPath = Path.Combine(App.BaseDirectory, GetEffectivePluginsDir());
 				Directory.CreateDirectory(pluginsPath);
 
 				try
@@ -614,7 +614,7 @@ namespace StorePlugin
 			}
 			else if (ext.Equals(".jar", StringComparison.OrdinalIgnoreCase))
 			{
-				string basePath = Path.GetFullPath(Path.Combine(App.BaseDirectory, GetEffectivePluginsDir(defaultDir)));
+				string basePath = Path.GetFullPath(Path.Combine(App.BaseDirectory, GetEffectivePluginsDir()));
 				string tempFileName = Path.GetFullPath(Path.Combine(basePath, fname));
 				StringComparison cmp = OperatingSystem.IsWindows() ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture;
 				// The trailing separator is appended so a sibling folder such as "plugins2" does
@@ -668,7 +668,7 @@ namespace StorePlugin
 			return ActionResult.Success;
 		}
 
-		protected Task SetInstalledEntryDisabled(string id, bool disabled, string defaultDir)
+		protected Task SetInstalledEntryDisabled(string id, bool disabled)
 		{
 			InstalledItem? item = FindInstalledItem(id);
 			if (item == null)
@@ -681,8 +681,8 @@ namespace StorePlugin
 			// succeed.
 			item.Disabled = disabled;
 
-			string pluginsDir = Path.Combine(App.BaseDirectory, GetEffectivePluginsDir(defaultDir));
-			string disabledDir = Path.Combine(App.BaseDirectory, GetEffectiveDisabledPluginsDir(defaultDir));
+			string pluginsDir = Path.Combine(App.BaseDirectory, GetEffectivePluginsDir());
+			string disabledDir = Path.Combine(App.BaseDirectory, GetEffectiveDisabledPluginsDir());
 			if (disabled)
 			{
 				if (!Directory.Exists(disabledDir))

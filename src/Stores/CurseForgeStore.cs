@@ -144,15 +144,15 @@ internal class CurseForgeStore : StoreBase
 			if (entry.File?.DownloadUrl is null)
 				return Task.FromResult(ActionResult.FailureReason("its author allows no third-party download."));
 			string fname = entry.File.FileName;
-			return InstallDownloadedEntry(entry, fname, Path.GetExtension(fname), ModsDir, task);
+			return InstallDownloadedEntry(entry, fname, Path.GetExtension(fname), task);
 		});
 	}
 
 	public override Task<ActionResult> DeleteEntry(string id, CancellationToken cancellationToken = default)
-		=> DeleteInstalledEntry(id, ModsDir);
+		=> DeleteInstalledEntry(id);
 
 	public override Task SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
-		=> SetInstalledEntryDisabled(id, disabled, ModsDir);
+		=> SetInstalledEntryDisabled(id, disabled);
 }
 
 internal sealed class CurseForgeEntry(CurseForgeMod mod) : IStoreEntry

@@ -134,14 +134,14 @@ namespace StorePlugin.Stores
 
 			// Without a matching file there is no URL, and the shared install fails saying so.
 			string fname = (string)entry.File?["filename"] ?? "";
-			return RunInstallTask(entry, task => InstallDownloadedEntry(entry, fname, Path.GetExtension(fname), PluginsDir, task, filters));
+			return RunInstallTask(entry, task => InstallDownloadedEntry(entry, fname, Path.GetExtension(fname), task, filters));
 		}
 
 		public override Task<ActionResult> DeleteEntry(string id, CancellationToken cancellationToken = default)
-			=> DeleteInstalledEntry(id, PluginsDir);
+			=> DeleteInstalledEntry(id);
 
 		public override Task SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
-			=> SetInstalledEntryDisabled(id, disabled, PluginsDir);
+			=> SetInstalledEntryDisabled(id, disabled);
 
 		public override IEnumerable<string> GetSupportedFilterKeys() => [GameVersionKey, ServerTypeKey];
 

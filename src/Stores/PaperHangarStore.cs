@@ -70,14 +70,14 @@ namespace StorePlugin.Stores
 			if (await GetEntry(id, cancellationToken) is not HangarEntry entry)
 				return RunningTask.FailureReason($"No such entry with id {id}");
 			// Without a PAPER download, InstallDownloadedEntry fails for want of a URL.
-			return RunInstallTask(entry, task => InstallDownloadedEntry(entry, entry.FileName, Path.GetExtension(entry.FileName), PluginsDir, task));
+			return RunInstallTask(entry, task => InstallDownloadedEntry(entry, entry.FileName, Path.GetExtension(entry.FileName), task));
 		}
 
 		public override Task<ActionResult> DeleteEntry(string id, CancellationToken cancellationToken = default)
-			=> DeleteInstalledEntry(id, PluginsDir);
+			=> DeleteInstalledEntry(id);
 
 		public override Task SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
-			=> SetInstalledEntryDisabled(id, disabled, PluginsDir);
+			=> SetInstalledEntryDisabled(id, disabled);
 
 		/// <summary>One page of PAPER projects; the total is the pagination count.</summary>
 		private async Task<PagedRecords<IStoreEntry>> ListProjects(string query, int page, int pageSize, CancellationToken ct)

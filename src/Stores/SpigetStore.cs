@@ -147,15 +147,15 @@ namespace StorePlugin.Stores
 				if (Path.GetExtension(fname) != ext)
 					fname = entry.Name + "." + entry.Id + ext;
 
-				return InstallDownloadedEntry(entry, fname, ext, PluginsDir, task);
+				return InstallDownloadedEntry(entry, fname, ext, task);
 			});
 		}
 
 		public override Task<ActionResult> DeleteEntry(string id, CancellationToken cancellationToken = default)
-			=> DeleteInstalledEntry(id, PluginsDir);
+			=> DeleteInstalledEntry(id);
 
 		public override Task SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
-			=> SetInstalledEntryDisabled(id, disabled, PluginsDir);
+			=> SetInstalledEntryDisabled(id, disabled);
 
 		public override async Task<PagedRecords<IStoreEntry>> Search(IStoreEntryType entryType, string searchTerm, int page = 0, int pageSize = 50, CancellationToken cancellationToken = default)
 		{

@@ -94,14 +94,14 @@ namespace StorePlugin.Stores
 
 			// Without file_url the shared install fails, naming the missing download URL.
 			string fname = Path.GetFileName(entry.Item.FileName);
-			return RunInstallTask(entry, task => InstallDownloadedEntry(entry, fname, Path.GetExtension(fname), WorkshopDir, task));
+			return RunInstallTask(entry, task => InstallDownloadedEntry(entry, fname, Path.GetExtension(fname), task));
 		}
 
 		public override Task<ActionResult> DeleteEntry(string id, CancellationToken cancellationToken = default)
-			=> DeleteInstalledEntry(id, WorkshopDir);
+			=> DeleteInstalledEntry(id);
 
 		public override Task SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
-			=> SetInstalledEntryDisabled(id, disabled, WorkshopDir);
+			=> SetInstalledEntryDisabled(id, disabled);
 	}
 
 	internal class SteamWorkshopResults
