@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -21,7 +22,7 @@ namespace StorePlugin
 
 		private readonly WebMethods webMethods;
 
-		private readonly Dictionary<string, StoreBase> stores = new();
+		private readonly ConcurrentDictionary<string, StoreBase> stores = new();
 
 		private readonly Task _storeInitTask;
 
@@ -88,9 +89,11 @@ namespace StorePlugin
 			// leaves it absent rather than half ready.
 			await storeInstance.InitAsync();
 
-			// Keyed by type name, which matches StoreBase.Id; Add throws on a duplicate, so
-			// registering the same type twice fails.
-			stores.Add(storeType.Name, storeInstance);
+			// Keyed by type name, which matches StoreBase.Id; stores finish their init at the same
+			// time, hence the concurrent dictionary. A duplicate throws, so registering the same type
+			// twice fails.
+			if (!stores.TryAdd(storeType.Name, storeInstance))
+				throw new ArgumentException($"A store named {storeType.Name} is already registered.");
 		}
 
 		public override Task<WebMethodsBase> InitAsync()
@@ -116,7 +119,8 @@ namespace StorePlugin
 
 		public void RegisterStore(StoreBase store)
 		{
-			stores.Add(store.Id, store);
+			if (!stores.TryAdd(store.Id, store))
+				throw new ArgumentException($"A store named {store.Id} is already registered.");
 		}
 
 		public async Task RegisterStore(Type storeType)

@@ -264,8 +264,9 @@ namespace StorePlugin
 					// real target.
 					string fullPath = Path.GetFullPath(Path.Combine(App.BaseDirectory, item.Disabled ? GetEffectiveDisabledPluginsDir() : GetEffectivePluginsDir(), normalized));
 
-					// Paths that resolve outside the base directory are skipped, never deleted.
-					if (!fullPath.StartsWith(basePath, comparison))
+					// Paths that resolve outside the base directory are skipped, never deleted; the
+					// trailing separator keeps a sibling such as "instance2" from passing as "instance".
+					if (!fullPath.StartsWith(Path.TrimEndingDirectorySeparator(basePath) + Path.DirectorySeparatorChar, comparison))
 						continue;
 
 					if (!File.Exists(fullPath))
@@ -316,7 +317,7 @@ namespace StorePlugin
 			if (uninstalled.Status == false)
 				return RunningTask.FailureReason($"Failed to uninstall {id}: {uninstalled.Reason}");
 
-			AfterInstallEntry?.Invoke(this, new EventArgs<IStoreEntry>(entry));
+			AfterUninstallEntry?.Invoke(this, new EventArgs<IStoreEntry>(entry));
 
 			return await InstallEntryWithFilters(id, filters, cancellationToken);
 		}
@@ -354,6 +355,7 @@ namespace StorePlugin
 				// get all the updates...
 				var updateResult = await GetUpdates(0, 50, cancellationToken);
 				int i = 0;
+				bool failed = false;
 
 				int numRecords = updateResult.Records.Count();
 				if (updateResult.TotalCount == 0)
@@ -379,14 +381,15 @@ namespace StorePlugin
 						var updateResult2 = await UpdateEntry(entry.Id, cancellationToken);
 						if (updateResult2.Status == false)
 						{
-							// The loop continues after a failure, and the final End call below
-							// runs too.
+							// The loop continues after a failure; the task ends Failed, not Completed.
+							failed = true;
 							t.End(TaskState.Failed, $"Failed to update entry {entry.Id}: {updateResult2.Reason}");
 						}
 					}
 				}
 
-				t.End(TaskState.Completed, "");
+				if (!failed)
+					t.End(TaskState.Completed, "");
 			}));
 		}
 		
@@ -508,9 +511,10 @@ namespace StorePlugin
 				string filePath = Path.GetFullPath(Path.Combine(basePath, relativeFile));
 
 				// Recorded names come from the datastore and from zip entries, so a name with ".."
-				// could resolve outside the base folder; the prefix check refuses it and stops the
-				// whole delete before the record is removed.
-				if (!filePath.StartsWith(basePath, cmp))
+				// could resolve outside the base folder; the prefix check, with its trailing separator
+				// so that a sibling such as "plugins2" fails too, refuses it and stops the whole delete
+				// before the record is removed.
+				if (!filePath.StartsWith(Path.TrimEndingDirectorySeparator(basePath) + Path.DirectorySeparatorChar, cmp))
 					return Task.FromResult(ActionResult.FailureReason($"File {file} is not in the plugins directory."));
 
 				if (File.Exists(filePath))
@@ -582,8 +586,6 @@ namespace StorePlugin
 			string tempPath = Path.Combine(Path.GetTempPath(), $"{entry.Id}-{Guid.NewGuid()}{ext}");
 			if (!await Utilities.DownloadFileWithProgressAsync(entry.DownloadUrl, tempPath, task, headers: UserAgent))
 				return ActionResult.FailureReason($"Failed to download {entry.Name}");
-
-			BeforeInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
 
 			// Marking the download Temporary on Windows lets the system keep it in memory; the
 			// mark is cleared after the move so the installed jar is an ordinary file.
@@ -662,8 +664,6 @@ namespace StorePlugin
 			// The temp file is deleted only on success; for a jar it was already moved, so this
 			// only removes a zip download.
 			File.Delete(tempPath);
-
-			AfterInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
 
 			return ActionResult.Success;
 		}

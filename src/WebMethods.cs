@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using ModuleShared;
@@ -18,12 +19,12 @@ namespace StorePlugin
 			UpdateStoreEntries = 2
 		}
 
-		private Dictionary<string, StoreBase> Stores;
+		private ConcurrentDictionary<string, StoreBase> Stores;
 		private IRunningTasksManager Tasks;
 		private ILogger Log;
 		private Settings ModSettings;
 
-		public WebMethods(Dictionary<string, StoreBase> stores, IRunningTasksManager tasks, ILogger log, Settings settings)
+		public WebMethods(ConcurrentDictionary<string, StoreBase> stores, IRunningTasksManager tasks, ILogger log, Settings settings)
 		{
 			Stores = stores;
 			Tasks = tasks;

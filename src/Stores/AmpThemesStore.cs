@@ -64,7 +64,7 @@ namespace StorePlugin.Stores
 		public override string BrandColor3 => "#ffffff";
 
 		public override bool Unavailable => false;
-		public override bool CanInstall => true;
+		public override bool CanInstall => false;
 		public override bool CanUninstall => false;
 		public override bool CanUpdate => false;
 		public override bool CanEnableDisable => false;

@@ -230,12 +230,12 @@ namespace StorePlugin.Stores
         /// </summary>
         public int? RatingCount => res.Likes;
         /// <summary>
-        /// Multiplies Size by 1024 and rounds up, so 1.5 gives 1536 and 0.3 gives 308 (307.2
-        /// rounded up). SizeUnit is not read here. The explicit decimal-to-int cast throws
-        /// OverflowException once the product passes int.MaxValue, so the long result never exceeds
-        /// that.
+        /// Multiplies Size by 1024, or by 1024 * 1024 when SizeUnit is "MB", and rounds up, so 1.5
+        /// KB gives 1536 and 0.3 KB gives 308 (307.2 rounded up). The explicit decimal-to-int cast
+        /// throws OverflowException once the product passes int.MaxValue, so the long result never
+        /// exceeds that.
         /// </summary>
-        public long? SizeBytes => (long)(int)Math.Ceiling(res.File.Size * 1024);
+        public long? SizeBytes => (long)(int)Math.Ceiling(res.File.Size * (res.File.SizeUnit == "MB" ? 1024 * 1024 : 1024));
         public bool IsInstalled { get; set; }
         public string? InstalledVersion { get; set; }
         public DateTime? InstalledDate { get; set; }

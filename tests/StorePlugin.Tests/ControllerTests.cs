@@ -30,7 +30,8 @@ public class ControllerTests(StandIns fx)
 			foreach (var (name, value) in git) Environment.SetEnvironmentVariable(name, value);
 			var host = await fx.StartAsync(controller: true);
 
-			Assert.Equal(Store, Assert.Single(host.Web.GetAvailableStores()).Id);
+			var store = Assert.Single(host.Web.GetAvailableStores());
+			Assert.Equal((Store, false), (store.Id, store.CanInstall)); // its install is not supported
 			var categories = (await host.Web.GetStoreCategories(Store)).ToList();
 			Assert.Equal(["Official", "Contributor", "Dark", "Untagged"], categories.Select(c => c.Id));
 			Assert.Equal(["verified", "group", "moon_stars", "label"], categories.Select(c => c.IconName));

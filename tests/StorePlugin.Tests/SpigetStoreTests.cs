@@ -60,6 +60,13 @@ public class SpigetStoreTests(StandIns fx)
 		await host.Web.SetStoreEntryDisabled(Store, "1002", false);
 		Assert.True(host.Has("plugins", "ChatBundle.jar") && host.Has("plugins", "lib", "SharedLib.jar"));
 
+		// A recorded path into a folder beside plugins, whose name begins with "plugins", is refused.
+		Directory.CreateDirectory(Path.Combine(host.Dir, "plugins2"));
+		File.WriteAllText(Path.Combine(host.Dir, "plugins2", "Other.jar"), "");
+		host.Plugin.GetStores().Single(s => s.Id == Store).FindInstalledItem("1001").EntryInstalledFiles.Add("../plugins2/Other.jar");
+		Assert.False((await host.Web.UninstallStoreEntry(Store, "1001")).Status);
+		Assert.True(host.Has("plugins2", "Other.jar"));
+
 		Assert.True((await host.Web.UninstallStoreEntry(Store, "1002")).Status);
 		Assert.False(host.Has("plugins", "ChatBundle.jar"));
 		Assert.True(host.Has("plugins", "lib", "SharedLib.jar"));

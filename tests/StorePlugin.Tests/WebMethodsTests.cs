@@ -34,6 +34,11 @@ public class WebMethodsTests(StandIns fx)
 		await host.Ended(host.Web.InstallStoreEntry("SpigetStore", "1001"));
 		await host.Ended(host.Web.InstallStoreEntry("SpigetStore", "1002"));
 		await host.Web.SetStoreEntryDisabled("SpigetStore", "1002", true);
+		// A recorded path into a folder beside the base directory, whose name begins with the base's, is skipped.
+		Directory.CreateDirectory(host.Dir + "2");
+		File.WriteAllText(Path.Combine(host.Dir + "2", "Other.jar"), "");
+		host.Plugin.GetStores().Single(s => s.Id == "SpigetStore").FindInstalledItem("1001").EntryInstalledFiles
+			.Add($"../../{Path.GetFileName(host.Dir)}2/Other.jar");
 		await host.Web.SetStoreEntryAutoUpdate("SpigetStore", "1001", true);
 		Assert.True((await host.Web.GetStoreEntry("SpigetStore", "1001")).AutoUpdate);
 
@@ -44,6 +49,7 @@ public class WebMethodsTests(StandIns fx)
 
 		Assert.True(host.Web.ClearStoreData("SpigetStore").Status);
 		Assert.False(host.Has("plugins", "ChatColors.1001.jar") || host.Has("plugins.disabled", "ChatBundle.jar"));
+		Assert.True(File.Exists(Path.Combine(host.Dir + "2", "Other.jar")));
 		Assert.False((await host.Web.GetStoreEntry("SpigetStore", "1001")).IsInstalled);
 		Assert.Empty((await host.Web.GetStoreEntriesForCategory("SpigetStore", "__INSTALLED__")).Records);
 	}
@@ -52,6 +58,11 @@ public class WebMethodsTests(StandIns fx)
 	public async Task UpdatesInstallNewerVersionsInEveryStore()
 	{
 		var host = await fx.StartAsync();
+		var events = new List<string>();
+		var store = host.Plugin.GetStores().Single(s => s.Id == "PaperHangarStore");
+		store.BeforeInstallEntry += (_, _) => events.Add("before install");
+		store.AfterInstallEntry += (_, _) => events.Add("after install");
+		store.AfterUninstallEntry += (_, _) => events.Add("after uninstall");
 		await host.Ended(host.Web.InstallStoreEntry("PaperHangarStore", "ChatFlow"));
 		await host.Ended(host.Web.InstallStoreEntry("SteamWorkshopStore", "4002"));
 		Assert.Equal("No updates available.", (await host.Ended(host.Web.UpdateStoreEntries("PaperHangarStore"))).Message);
@@ -60,6 +71,7 @@ public class WebMethodsTests(StandIns fx)
 			"""{ "name": "2.1", "downloads": { "PAPER": { "fileInfo": { "name": "ChatFlow-2.1.jar", "sizeBytes": 1 } } } }""")));
 		await host.Ended(host.Web.UpdateStoreEntries("PaperHangarStore"));
 		Assert.True(host.Has("plugins", "ChatFlow-2.1.jar") && !host.Has("plugins", "ChatFlow-2.0.jar"));
+		Assert.Equal(["before install", "after install", "after uninstall", "before install", "after install"], events);
 
 		using var both = fx.Edit(c =>
 		{
