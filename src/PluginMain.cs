@@ -92,8 +92,7 @@ namespace StorePlugin
 			// Keyed by type name, which matches StoreBase.Id; stores finish their init at the same
 			// time, hence the concurrent dictionary. A duplicate throws, so registering the same type
 			// twice fails.
-			if (!stores.TryAdd(storeType.Name, storeInstance))
-				throw new ArgumentException($"A store named {storeType.Name} is already registered.");
+			RegisterStore(storeInstance);
 		}
 
 		public override Task<WebMethodsBase> InitAsync()
