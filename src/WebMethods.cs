@@ -36,7 +36,7 @@ namespace StorePlugin
 		[RequiresPermissions(StorePermissions.BrowseStores)]
 		public IEnumerable<IStoreInfo> GetAvailableStores()
 		{
-			return Stores.Values.Cast<IStoreInfo>();
+			return Stores.Values;
 		}
 
 		[JSONMethod]
