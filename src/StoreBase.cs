@@ -184,7 +184,7 @@ namespace StorePlugin
 				.ToList();
 
 			// At the moment, we're returning all records and then paginating them in memory; would be best to check if we can limit this server-side
-			return PagedRecords<IStoreEntry>.From(sortedEntries.ToList(), pageSize, page);
+			return PagedRecords<IStoreEntry>.From(sortedEntries, pageSize, page);
 		}
 
 		/// <summary>
@@ -346,7 +346,7 @@ namespace StorePlugin
 			// another run.
 			return Task.FromResult(RunningTasks.CreateTask(
 				identifier: "StorePlugin.UpdateAllEntries",
-				name: $"Updating all entries in store",
+				name: "Updating all entries in store",
 				showProgressInUI: true,
 				allowCancel: false,
 				individualized: false
@@ -546,8 +546,7 @@ namespace StorePlugin
 				? "Updating " + entry.Name + "..."
 				: "Installing " + entry.Name + "...";
 
-			RunningTask task = RunningTasks.CreateTask(title);
-			return task.RunAsync(async (RunningTask task) =>
+			return RunningTasks.CreateTask(title).RunAsync(async (RunningTask task) =>
 			{
 				try
 				{
