@@ -378,12 +378,12 @@ namespace StorePlugin
 
 					if (entry.IsInstalled && entry.UpdateAvailable)
 					{
-						var updateResult2 = await UpdateEntry(entry.Id, cancellationToken);
-						if (updateResult2.Status == false)
+						var entryUpdateResult = await UpdateEntry(entry.Id, cancellationToken);
+						if (entryUpdateResult.Status == false)
 						{
 							// The loop continues after a failure; the task ends Failed, not Completed.
 							failed = true;
-							t.End(TaskState.Failed, $"Failed to update entry {entry.Id}: {updateResult2.Reason}");
+							t.End(TaskState.Failed, $"Failed to update entry {entry.Id}: {entryUpdateResult.Reason}");
 						}
 					}
 				}
@@ -616,11 +616,11 @@ namespace StorePlugin
 			else if (ext.Equals(".jar", StringComparison.OrdinalIgnoreCase))
 			{
 				string basePath = Path.GetFullPath(Path.Combine(App.BaseDirectory, GetEffectivePluginsDir()));
-				string tempFileName = Path.GetFullPath(Path.Combine(basePath, fname));
+				string installPath = Path.GetFullPath(Path.Combine(basePath, fname));
 				StringComparison cmp = OperatingSystem.IsWindows() ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture;
 				// The trailing separator is appended so a sibling folder such as "plugins2" does
 				// not pass as being inside "plugins"; a download name of "../x.jar" fails here.
-				if (!tempFileName.StartsWith(Path.TrimEndingDirectorySeparator(basePath) + Path.DirectorySeparatorChar, cmp))
+				if (!installPath.StartsWith(Path.TrimEndingDirectorySeparator(basePath) + Path.DirectorySeparatorChar, cmp))
 				{
 					task?.End(TaskState.Failed, "Failed to install " + entry.Name + ": file name is not in the plugins directory.");
 					return ActionResult.FailureReason($"File {fname} is not in the plugins directory.");
@@ -630,10 +630,10 @@ namespace StorePlugin
 					Directory.CreateDirectory(basePath);
 					// Overwrite is allowed so an update replaces the previous jar of the same name
 					// in place.
-					File.Move(tempPath, tempFileName, true);
+					File.Move(tempPath, installPath, true);
 					InstalledFiles.Add(fname);
 					if (OperatingSystem.IsWindows())
-						File.SetAttributes(tempFileName, FileAttributes.Normal);
+						File.SetAttributes(installPath, FileAttributes.Normal);
 				}
 				catch (Exception e)
 				{
